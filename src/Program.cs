@@ -26,7 +26,7 @@ namespace IxsaNex.SchodyPro
         static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
         // Nawigacja/ładowanie wyłącznie z naszej aplikacji lub about:/data: — nic zewnętrznego w środku.
-        static bool IsLocal(string value)
+        internal static bool IsLocal(string value)
         {
             Uri u;
             if (!Uri.TryCreate(value, UriKind.Absolute, out u)) return false;
@@ -47,7 +47,7 @@ namespace IxsaNex.SchodyPro
         }
 
         // Bezpieczny cudzysłów JSON dla nazw plików/ścieżek (bez System.Web.Script.Serialization).
-        static string JsonString(string s)
+        internal static string JsonString(string s)
         {
             if (s == null) return "null";
             StringBuilder b = new StringBuilder("\"");
@@ -60,7 +60,7 @@ namespace IxsaNex.SchodyPro
             return b.Append('"').ToString();
         }
 
-        static string Field(string json, string name)
+        internal static string Field(string json, string name)
         {
             // The name goes into the pattern unescaped, so it must contain no regex
             // metacharacters. Only string values match, and the first occurrence anywhere in the
