@@ -297,17 +297,17 @@ namespace IxsaNex.SchodyPro
                     {
                         // The file is read once here. Reading it inside the handler would repeat
                         // the read on every navigation.
-                        string text2 = File.ReadAllText(startFile, Encoding.UTF8);
-                        string nm = Path.GetFileName(startFile);
+                        string projectText = File.ReadAllText(startFile, Encoding.UTF8);
+                        string projectName = Path.GetFileName(startFile);
                         core.NavigationCompleted += delegate(object o, CoreWebView2NavigationCompletedEventArgs e)
                         {
-                            if (text2 == null) return;
+                            if (projectText == null) return;
                             // NavigationCompleted fires on every navigation, so the text is
                             // cleared after first use and sent only once.
-                            string t = text2; text2 = null;
+                            string t = projectText; projectText = null;
                             // The 600 ms delay gives app.html time to set up SFNarzedzia; if it is
                             // absent the call does nothing.
-                            core.ExecuteScriptAsync("setTimeout(function(){window.SFNarzedzia&&SFNarzedzia.openProjectText(" + JsonString(t) + "," + JsonString(nm) + ")},600)");
+                            core.ExecuteScriptAsync("setTimeout(function(){window.SFNarzedzia&&SFNarzedzia.openProjectText(" + JsonString(t) + "," + JsonString(projectName) + ")},600)");
                         };
                     }
 
